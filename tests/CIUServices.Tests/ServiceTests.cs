@@ -30,7 +30,7 @@ namespace CIUServices.Tests
             Assert.Equal(Servers.Select(s => $"Started {LogPrefix}{s} - "), log.Select(l => Regex.Replace(l, @"\d+$", "")));
             Assert.All(Pids(log), pid => Assert.True(Running(pid)));
             var args = new[] { "", "", "", "-F", "-s -d -e UNFS3.export -v UNFS3.vmap" };
-            Assert.Equal(Servers.Select((s, i) => $"{s} {args[i]} {Folder}").Order(), ReadLines("started.log", 5).Order());
+            Assert.Equal(Servers.Select((s, i) => $"{s} {args[i]} {Folder}").Order(), ReadLines("started.log", Servers.Length).Order());
         }
 
         [Fact]
