@@ -58,6 +58,9 @@ namespace CIUServices
 
                 processes.Add(process);
                 log.WriteLine($"Started {path} - {process.Id}");
+                // Output and error are read and dropped, so a server never blocks on a full pipe.
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
             }
             catch (Exception ex)
             {
@@ -70,7 +73,7 @@ namespace CIUServices
         {
             // UseShellExecute must be false for redirection and CreateNoWindow to take effect.
             info.UseShellExecute = false;
-            // Redirected streams are never read; a child that fills a pipe buffer may block.
+            // CreateAndStartProcess reads the redirected output and error once the process has started.
             info.RedirectStandardError = true;
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
@@ -99,6 +102,7 @@ namespace CIUServices
                     {
                         log.WriteLine($@"Exception terminating process {ex.Message}");
                     }
+                    process?.Dispose();
                 }
             }
         }

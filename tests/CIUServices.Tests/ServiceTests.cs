@@ -30,6 +30,7 @@ namespace CIUServices.Tests
             Assert.Equal(Servers.Select(s => $"Started {LogPrefix}{s} - "), log.Select(l => Regex.Replace(l, @"\d+$", "")));
             Assert.All(Pids(log), pid => Assert.True(Running(pid)));
             var args = new[] { "", "", "", "-F", "-s -d -e UNFS3.export -v UNFS3.vmap" };
+            // Each stand-in writes its started.log line only after the service has read its output off the full pipe.
             Assert.Equal(Servers.Select((s, i) => $"{s} {args[i]} {Folder}").Order(), ReadLines("started.log", Servers.Length).Order());
         }
 
