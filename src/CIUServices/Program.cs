@@ -93,8 +93,8 @@ namespace CIUServices
                 {
                     try
                     {
-                        // Id is read before Kill, so a process that has already exited throws here
-                        // and is logged instead.
+                        // A process that has already exited still gets its line here; Kill then throws
+                        // and the exception is logged.
                         log.WriteLine($@"Terminating PID: {process.Id}");
                         process?.Kill();
                     }
